@@ -11,14 +11,16 @@ namespace Mod_Updater
     {
         static async Task Main(string[] args)
         {
+            string githubApiUrl = Environment.GetEnvironmentVariable("MODS_UPDATER_API") ?? "https://api.github.com/repos/jalritia/Mods-Updater/contents/";
+
             Console.WriteLine("Mod Updater - Jalritia");
 
-            await SelfUpdate("https://api.github.com/repos/jalritia/Mods-Updater/contents/", "Mods-Updater.exe");
+            await SelfUpdate(githubApiUrl, "Mods-Updater.exe");
 
-            string githubRepoUrl = "https://api.github.com/repos/jalritia/Mods-Updater/contents/mods/";
+            string githubRepoUrl = githubApiUrl + "mods/";
 
             string appDataPath = Environment.GetEnvironmentVariable("APPDATA");
-            string minecraftModsFolder = Path.Combine(appDataPath, ".minecraft\\mods");
+            string minecraftModsFolder = Path.Combine(appDataPath, ".minecraft", "mods");
 
             if (!Directory.Exists(minecraftModsFolder))
             {
