@@ -99,6 +99,10 @@ namespace Mod_Updater
                             return;
                         }
                         File.WriteAllBytes(tempPath, data);
+                        if (!OperatingSystem.IsWindows())
+                        {
+                            File.SetUnixFileMode(tempPath, File.GetUnixFileMode(currentPath));
+                        }
                         string oldPath = currentPath + ".old";
                         if (File.Exists(oldPath))
                         {

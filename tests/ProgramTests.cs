@@ -72,4 +72,22 @@ public class ProgramTests
 
         Assert.Contains("Error: Response status code does not indicate success: 404", output);
     }
+
+    [Fact]
+    public void SelfUpdateReplacesAndStartsTheNewExecutable()
+    {
+        string served = TempFolder(), copy = TempFolder();
+        foreach (string file in Directory.GetFiles(AppContext.BaseDirectory))
+        {
+            File.Copy(file, Path.Combine(copy, Path.GetFileName(file)));
+        }
+        string exe = Path.Combine(copy, Path.GetFileName(Exe));
+        File.WriteAllText(Path.Combine(served, "Mods-Updater.exe"), "#!/bin/sh\necho new version started\n");
+
+        string output = Run(served, exe, TempFolder());
+
+        Assert.Equal(File.ReadAllBytes(Path.Combine(served, "Mods-Updater.exe")), File.ReadAllBytes(exe));
+        Assert.Equal(File.ReadAllBytes(Exe), File.ReadAllBytes(exe + ".old"));
+        Assert.Contains("new version started", output);
+    }
 }
